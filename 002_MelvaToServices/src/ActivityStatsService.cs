@@ -139,7 +139,7 @@ public sealed class ActivityStatsService
     private static async Task<List<EndedSession>> FetchEndedSessionsAsync(string userId, string idToken, DateTimeOffset startingFrom)
     {
         FirebaseConfig config = FirebaseConfig.Load();
-        string endpoint = $"https://firestore.googleapis.com/v1/projects/{config.ProjectId}/databases/(default)/documents/users/{userId}:runQuery";
+        string endpoint = FirebaseConfig.Url($"https://firestore.googleapis.com/v1/projects/{config.ProjectId}/databases/(default)/documents/users/{userId}:runQuery");
 
         var queryBody = new
         {

@@ -29,7 +29,7 @@ public sealed class CalendarAuthService
 
     /// Full authorize-URL (PKCE + `state`) for the provider — the caller opens
     /// this in the user's default browser and waits for the redirect back.
-    public string GoogleAuthorizeUrl(string state, string codeChallenge) =>
+    public string GoogleAuthorizeUrl(string state, string codeChallenge) => FirebaseConfig.Url(
         "https://accounts.google.com/o/oauth2/v2/auth"
         + "?client_id=" + Uri.EscapeDataString(GoogleClientId)
         + "&redirect_uri=" + Uri.EscapeDataString(GoogleRedirectUri)
@@ -38,9 +38,9 @@ public sealed class CalendarAuthService
         + "&access_type=offline&prompt=consent"
         + "&code_challenge=" + Uri.EscapeDataString(codeChallenge)
         + "&code_challenge_method=S256"
-        + "&state=" + Uri.EscapeDataString(state);
+        + "&state=" + Uri.EscapeDataString(state));
 
-    public string MicrosoftAuthorizeUrl(string state, string codeChallenge) =>
+    public string MicrosoftAuthorizeUrl(string state, string codeChallenge) => FirebaseConfig.Url(
         "https://login.microsoftonline.com/organizations/oauth2/v2.0/authorize"
         + "?client_id=" + Uri.EscapeDataString(MicrosoftClientId)
         + "&response_type=code"
@@ -49,7 +49,7 @@ public sealed class CalendarAuthService
         + "&scope=" + Uri.EscapeDataString(MicrosoftScope)
         + "&code_challenge=" + Uri.EscapeDataString(codeChallenge)
         + "&code_challenge_method=S256"
-        + "&state=" + Uri.EscapeDataString(state);
+        + "&state=" + Uri.EscapeDataString(state));
 
     public async Task<bool> ExchangeGoogleCodeAsync(string code, string codeVerifier)
     {
@@ -122,7 +122,7 @@ public sealed class CalendarAuthService
     {
         try
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
+            var request = new HttpRequestMessage(HttpMethod.Post, FirebaseConfig.Url(endpoint))
             {
                 Content = new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded"),
             };

@@ -41,8 +41,8 @@ public sealed class EmergencyExitService
     public async Task<EmergencyExitQuota> GetQuotaAsync(string userId, string idToken)
     {
         var cfg = FirebaseConfig.Load();
-        var docUrl = $"https://firestore.googleapis.com/v1/projects/{cfg.ProjectId}/databases/(default)" +
-                     $"/documents/users/{userId}";
+        var docUrl = FirebaseConfig.Url($"https://firestore.googleapis.com/v1/projects/{cfg.ProjectId}/databases/(default)" +
+                     $"/documents/users/{userId}");
 
         var (used, month, _, _) = await ReadQuotaAsync(docUrl, idToken);
         var currentMonth = DateTime.UtcNow.ToString("yyyy-MM");
@@ -64,7 +64,7 @@ public sealed class EmergencyExitService
     public async Task<EmergencyExitOutcome> TryUseEmergencyExitAsync(string userId, string idToken)
     {
         var cfg = FirebaseConfig.Load();
-        var baseUrl = $"https://firestore.googleapis.com/v1/projects/{cfg.ProjectId}/databases/(default)";
+        var baseUrl = FirebaseConfig.Url($"https://firestore.googleapis.com/v1/projects/{cfg.ProjectId}/databases/(default)");
         var docName = $"projects/{cfg.ProjectId}/databases/(default)/documents/users/{userId}";
         var docUrl = $"{baseUrl}/documents/users/{userId}";
 

@@ -25,7 +25,7 @@ public sealed class FirebaseAuthService
     public async Task<AuthSession> SignInWithEmailPasswordAsync(string email, string password)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={config.ApiKey}");
 
         var response = await Http.PostAsJsonAsync(url, new
         {
@@ -106,7 +106,7 @@ public sealed class FirebaseAuthService
         string verificationCode)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://identitytoolkit.googleapis.com/v2/accounts/mfaSignIn:finalize?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v2/accounts/mfaSignIn:finalize?key={config.ApiKey}");
 
         // v2 mfaSignIn:finalize takes the top-level `mfaPendingCredential` plus a
         // typed `totpVerificationInfo`.
@@ -190,7 +190,7 @@ public sealed class FirebaseAuthService
     /// </summary>
     public async Task VerifyBackupCodeAndDisableMfaAsync(string email, string password, string backupCode)
     {
-        const string url = "https://functions.example/verifyBackupCodeAndDisableMfa";
+        var url = FirebaseConfig.Url("https://functions.example/verifyBackupCodeAndDisableMfa");
 
         var response = await Http.PostAsJsonAsync(url, new
         {
@@ -215,7 +215,7 @@ public sealed class FirebaseAuthService
     public async Task<bool> IsMfaEnrolledAsync(string idToken)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://identitytoolkit.googleapis.com/v1/accounts:lookup?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v1/accounts:lookup?key={config.ApiKey}");
 
         var response = await Http.PostAsJsonAsync(url, new { idToken });
 
@@ -262,7 +262,7 @@ public sealed class FirebaseAuthService
     public async Task<TotpEnrollmentStart> StartTotpEnrollmentAsync(string idToken)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://identitytoolkit.googleapis.com/v2/accounts/mfaEnrollment:start?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v2/accounts/mfaEnrollment:start?key={config.ApiKey}");
 
         // Identity Platform v2 mfaEnrollment:start takes idToken in the body and
         // an empty totpEnrollmentInfo object saying this is TOTP.
@@ -314,7 +314,7 @@ public sealed class FirebaseAuthService
         string userId)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://identitytoolkit.googleapis.com/v2/accounts/mfaEnrollment:finalize?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v2/accounts/mfaEnrollment:finalize?key={config.ApiKey}");
 
         // displayName is the label the factor is stored under on the account.
         var response = await Http.PostAsJsonAsync(url, new
@@ -366,7 +366,7 @@ public sealed class FirebaseAuthService
     /// </summary>
     public async Task<List<string>> GenerateBackupCodesAsync(string idToken)
     {
-        const string url = "https://functions.example/generateBackupCodes";
+        var url = FirebaseConfig.Url("https://functions.example/generateBackupCodes");
 
         using var request = new HttpRequestMessage(HttpMethod.Post, url);
         // This endpoint identifies the user from the Bearer token rather than a key in the URL.
@@ -446,7 +446,7 @@ public sealed class FirebaseAuthService
     public async Task<AuthSession> SignUpWithEmailPasswordAsync(string email, string password)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://identitytoolkit.googleapis.com/v1/accounts:signUp?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v1/accounts:signUp?key={config.ApiKey}");
 
         var response = await Http.PostAsJsonAsync(url, new
         {
@@ -481,7 +481,7 @@ public sealed class FirebaseAuthService
     public async Task<AuthSession> RefreshSignInAsync(string refreshToken)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://securetoken.googleapis.com/v1/token?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://securetoken.googleapis.com/v1/token?key={config.ApiKey}");
 
         // The token endpoint takes a form-encoded body and returns snake_case fields, hence the
         // separate RefreshTokenResponse.
@@ -519,7 +519,7 @@ public sealed class FirebaseAuthService
     public async Task ChangePasswordAsync(string idToken, string newPassword)
     {
         var config = FirebaseConfig.Load();
-        var url = $"https://identitytoolkit.googleapis.com/v1/accounts:update?key={config.ApiKey}";
+        var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v1/accounts:update?key={config.ApiKey}");
 
         var response = await Http.PostAsJsonAsync(url, new
         {
@@ -544,7 +544,7 @@ public sealed class FirebaseAuthService
     /// </summary>
     public async Task SendPasswordResetAsync(string email)
     {
-        const string url = "https://accounts.example/api/auth/reset-password";
+        var url = FirebaseConfig.Url("https://accounts.example/api/auth/reset-password");
         var response = await Http.PostAsJsonAsync(url, new { email });
         // The response body is not parsed here; only the status code is reported.
         if (!response.IsSuccessStatusCode)

@@ -20,7 +20,9 @@ public sealed class FirebaseConfig
         _instance = new FirebaseConfig
         {
             ApiKey    = doc.GetProperty("apiKey").GetString() ?? "",
-            ProjectId = doc.GetProperty("projectId").GetString() ?? ""
+            ProjectId = doc.GetProperty("projectId").GetString() ?? "",
+            EmulatorHost       = doc.TryGetProperty("emulatorHost", out var e) ? e.GetString() : null,
+            ListenEmulatorHost = doc.TryGetProperty("listenEmulatorHost", out var l) ? l.GetString() : null
         };
 
         return _instance;
@@ -28,4 +30,28 @@ public sealed class FirebaseConfig
 
     public string ApiKey    { get; init; } = "";
     public string ProjectId { get; init; } = "";
+
+    /// <summary>
+    /// Optional "host:port" of a local stand-in; when set, every HTTPS call goes there instead
+    /// (see <see cref="Url"/>).
+    /// </summary>
+    public string? EmulatorHost { get; init; }
+
+    /// <summary>
+    /// Optional "host:port" of a local stand-in for the Firestore Listen stream (gRPC cleartext).
+    /// </summary>
+    public string? ListenEmulatorHost { get; init; }
+
+    /// <summary>
+    /// Maps https://host/path?query to http://{EmulatorHost}/host/path?query when an emulator is
+    /// configured, so one switch points every service at the stand-in; otherwise the URL is kept.
+    /// </summary>
+    public static string Url(string httpsUrl)
+    {
+        var host = Load().EmulatorHost;
+        if (string.IsNullOrEmpty(host))
+            return httpsUrl;
+        var uri = new Uri(httpsUrl);
+        return $"http://{host}/{uri.Authority}{uri.PathAndQuery}";
+    }
 }

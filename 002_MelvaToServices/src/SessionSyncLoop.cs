@@ -322,7 +322,7 @@ public sealed class SessionSyncLoop : IDisposable
             throw new InvalidOperationException("No active session to unblock.");
 
         var outcome = await _emergencyExits.TryUseEmergencyExitAsync(_userId, _idToken);
-        if (outcome.Result != EmergencyExitResult.Success) return outcome;
+        if (outcome.Result != EmergencyExitResult.Granted) return outcome;
         // The exit was still consumed even when the session changed meanwhile; only the local
         // teardown is skipped.
         if (_activeSessionId != sessionId) return outcome;
@@ -781,7 +781,7 @@ public sealed class SessionSyncLoop : IDisposable
             TimeSpan.FromMinutes(active.Settings.FocusMinutes),
             TimeSpan.FromMinutes(active.Settings.BreakMinutes),
             active.Settings.Cycles,
-            DateTimeOffset.UtcNow).Phase == SessionPhase.Finished;
+            DateTimeOffset.UtcNow).Phase == SessionPhase.Ended;
 
     private async Task HandleLocalScheduleEndedAsync(ActiveSession active)
     {

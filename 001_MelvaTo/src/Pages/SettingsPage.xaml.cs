@@ -1016,7 +1016,7 @@ public sealed partial class SettingsPage : Page
             // On success the dialog simply closes. On any other result the quota text is refreshed
             // from the outcome, and the button stays disabled because no retry can succeed with no
             // unblocks left.
-            if (outcome.Result == EmergencyExitResult.Ok)
+            if (outcome.Result == EmergencyExitResult.Granted)
             {
                 EmergencyUnblockDialog.Hide();
                 return;
