@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using CloudStub;
+using MelvaTo.Blocking.Ipc;
 using Xunit;
 
 // The blocking service, its pipe and the local files are one per machine, so tests run one at a
@@ -39,5 +40,33 @@ internal static class TestEnvironment
             state);
         app.StartAsync().GetAwaiter().GetResult();
         return state;
+    }
+
+    private static readonly Lazy<BlockingServiceHost> BlockingLazy = new(StartBlocking);
+
+    /// <summary>
+    /// The hosts file the in-process blocking service edits; MELVATO_HOSTS_FILE points here from
+    /// the start, so no test ever writes the machine's own hosts file.
+    /// </summary>
+    public static string HostsFile { get; } = Path.Combine(Path.GetTempPath(), "melvato-hosts-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void PointHostsFileAtTempFile()
+    {
+        File.WriteAllText(HostsFile, "127.0.0.1 localhost\n");
+        Environment.SetEnvironmentVariable("MELVATO_HOSTS_FILE", HostsFile);
+    }
+
+    /// <summary>
+    /// The blocking service on the real pipe name, which `new ServiceClient()` reaches; started on
+    /// first use and kept for the test run.
+    /// </summary>
+    public static BlockingServiceHost Blocking => BlockingLazy.Value;
+
+    private static BlockingServiceHost StartBlocking()
+    {
+        var host = new BlockingServiceHost();
+        _ = Task.Run(() => host.RunAsync(CancellationToken.None));
+        return host;
     }
 }
