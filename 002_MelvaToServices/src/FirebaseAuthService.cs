@@ -515,8 +515,9 @@ public sealed class FirebaseAuthService
     /// <summary>
     /// Changes password for the currently signed-in user.
     /// Throws if idToken is invalid or if password change fails.
+    /// Returns the new session: the change revokes the user's earlier refresh tokens.
     /// </summary>
-    public async Task ChangePasswordAsync(string idToken, string newPassword)
+    public async Task<AuthSession> ChangePasswordAsync(string idToken, string newPassword)
     {
         var config = FirebaseConfig.Load();
         var url = FirebaseConfig.Url($"https://identitytoolkit.googleapis.com/v1/accounts:update?key={config.ApiKey}");
@@ -528,14 +529,22 @@ public sealed class FirebaseAuthService
             returnSecureToken = true
         });
 
-        // The returned tokens are not read even though returnSecureToken is set, so callers keep
-        // their existing session.
+        var json = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            var json = await response.Content.ReadAsStringAsync();
             var errMsg = TryExtractErrorMessage(json) ?? $"HTTP {(int)response.StatusCode}";
             throw new InvalidOperationException(errMsg);
         }
+
+        var result = JsonSerializer.Deserialize<SignInPasswordResponse>(json)
+            ?? throw new InvalidOperationException("Unexpected empty response from Firebase.");
+
+        return new AuthSession
+        {
+            IdToken = result.IdToken,
+            RefreshToken = result.RefreshToken,
+            UserId = result.LocalId
+        };
     }
 
     /// <summary>
