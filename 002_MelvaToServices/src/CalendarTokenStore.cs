@@ -1,6 +1,11 @@
+using System.Text.Json;
+
 namespace MelvaTo.Services;
 
-// SHELL: to be written (session-sync issue).
+/// <summary>
+/// The calendar providers' refresh tokens, kept only on this device: the 60-second calendar poll
+/// reads them, and a provider counts as connected here while its token is stored.
+/// </summary>
 public static class CalendarTokenStore
 {
     public sealed class Tokens
@@ -9,11 +14,40 @@ public static class CalendarTokenStore
         public string? MicrosoftRefreshToken { get; set; }
     }
 
-    public static Tokens Load() => throw new NotImplementedException();
-    public static void SaveGoogleRefreshToken(string refreshToken) => throw new NotImplementedException();
-    public static void SaveMicrosoftRefreshToken(string refreshToken) => throw new NotImplementedException();
-    public static bool IsGoogleConnected() => throw new NotImplementedException();
-    public static bool IsMicrosoftConnected() => throw new NotImplementedException();
-    public static void ClearGoogle() => throw new NotImplementedException();
-    public static void ClearMicrosoft() => throw new NotImplementedException();
+    // Saves and clears read, change and write the whole file; the lock keeps a token renewed by
+    // the calendar poll from undoing a disconnect made on the Settings page at the same time.
+    private static readonly object Gate = new();
+
+    private static string PathOnDisk =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelvaTo", "calendar-tokens.json");
+
+    /// <summary>A missing or unreadable file reads as no provider connected.</summary>
+    public static Tokens Load()
+    {
+        try
+        {
+            if (File.Exists(PathOnDisk))
+                return JsonSerializer.Deserialize<Tokens>(File.ReadAllText(PathOnDisk)) ?? new Tokens();
+        }
+        catch { }
+        return new Tokens();
+    }
+
+    public static void SaveGoogleRefreshToken(string refreshToken) => Update(t => t.GoogleRefreshToken = refreshToken);
+    public static void SaveMicrosoftRefreshToken(string refreshToken) => Update(t => t.MicrosoftRefreshToken = refreshToken);
+    public static bool IsGoogleConnected() => !string.IsNullOrEmpty(Load().GoogleRefreshToken);
+    public static bool IsMicrosoftConnected() => !string.IsNullOrEmpty(Load().MicrosoftRefreshToken);
+    public static void ClearGoogle() => Update(t => t.GoogleRefreshToken = null);
+    public static void ClearMicrosoft() => Update(t => t.MicrosoftRefreshToken = null);
+
+    private static void Update(Action<Tokens> change)
+    {
+        lock (Gate)
+        {
+            var tokens = Load();
+            change(tokens);
+            Directory.CreateDirectory(Path.GetDirectoryName(PathOnDisk)!);
+            File.WriteAllText(PathOnDisk, JsonSerializer.Serialize(tokens));
+        }
+    }
 }

@@ -227,8 +227,12 @@ public sealed class SessionSyncLoop : IDisposable
     public async Task<int> GetCurrentStreakDaysAsync()
     {
         var weekdaysOnly = await _userSettings.GetWeekdayOnlyStreaksAsync(_userId, _idToken);
-        var todaySeconds = await GetTodayFocusSecondsAsync();
-        return await _activityStats.GetCurrentStreakDaysAsync(_userId, _idToken, todaySeconds, weekdaysOnly, DateTimeOffset.Now);
+        var now = DateTimeOffset.Now;
+        // Only the live session's seconds are passed: the streak adds today's ended sessions itself.
+        var liveSeconds = CurrentSession == null ? 0
+            : await _activityStats.GetTodayFocusSecondsAsync(_userId, _idToken, CurrentSession, now)
+                - await _activityStats.GetTodayFocusSecondsAsync(_userId, _idToken, null, now);
+        return await _activityStats.GetCurrentStreakDaysAsync(_userId, _idToken, liveSeconds, weekdaysOnly, now);
     }
 
     public Task ReconcileCalendarNowAsync() => PollCalendarAsync();
@@ -299,9 +303,8 @@ public sealed class SessionSyncLoop : IDisposable
             // 10 seconds left becomes 1.
             var durationMinutes = (int)Math.Ceiling((activeWindow.End - now).TotalMinutes);
             if (durationMinutes < 1) durationMinutes = 1;
-            // The starter id is prefixed with "calendar:", so it never equals _deviceId, and the
-            // stale and schedule-end paths here never end a calendar-started session on the
-            // server.
+            // The starter id is prefixed with "calendar:" to mark the session's origin; the stale
+            // and schedule-end paths still treat it as this device's own and end it on the server.
             await _sessions.StartExplicitSessionAsync(_userId, _idToken, "calendar:" + _deviceId, now, durationMinutes);
         }
         catch
@@ -644,7 +647,7 @@ public sealed class SessionSyncLoop : IDisposable
             DebugLog($"ActivateAsync: {active.SessionId} is stale/expired (abandoned={abandoned}) — treating as no active session");
             // Only the device that started the session ends it on the server; other devices just
             // drop their local copy.
-            if (active.StartedByDeviceId == _deviceId)
+            if (active.StartedByDeviceId == _deviceId || active.StartedByDeviceId == "calendar:" + _deviceId)
             {
                 try
                 {
@@ -659,12 +662,12 @@ public sealed class SessionSyncLoop : IDisposable
         }
         _lastReconciledStaleSessionId = null;
 
-        // The pause flag is read only once per session id; later polls of an already-paused
-        // session skip the device read and fall through to enforcement.
-        var paused = _lastPausedSessionId != active.SessionId
-            && await _devices.GetIsBlockingPausedAsync(_userId, _idToken, _deviceId);
+        // The pause flag is read on every poll, so a paused device stays paused while the flag is
+        // set; the pause is reported once per session id.
+        var paused = await _devices.GetIsBlockingPausedAsync(_userId, _idToken, _deviceId);
         if (paused)
         {
+            if (_lastPausedSessionId == active.SessionId) return;
             _lastPausedSessionId = active.SessionId;
             DebugLog("ActivateAsync: " + active.SessionId + " -- blocking is paused on this device, not enforcing");
             // A session that was being enforced here is torn down before being reported as paused,
@@ -675,7 +678,7 @@ public sealed class SessionSyncLoop : IDisposable
             SessionPausedOnThisDevice?.Invoke(active);
             return;
         }
-        // Cleared so that a later pause of a different session is checked again.
+        // Cleared so that a later pause is reported again.
         _lastPausedSessionId = null;
         PausedSession = null;
 
@@ -786,7 +789,7 @@ public sealed class SessionSyncLoop : IDisposable
     private async Task HandleLocalScheduleEndedAsync(ActiveSession active)
     {
         if (_activeSessionId != active.SessionId) return;
-        if (active.StartedByDeviceId == _deviceId)
+        if (active.StartedByDeviceId == _deviceId || active.StartedByDeviceId == "calendar:" + _deviceId)
         {
             try
             {

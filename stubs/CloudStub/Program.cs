@@ -35,12 +35,14 @@ namespace CloudStub
                 kestrel.Listen(IPEndPoint.Parse(listenHost), o => o.Protocols = HttpProtocols.Http2);
             });
             builder.Services.AddSingleton(state);
+            builder.Services.AddGrpc();
 
             var app = builder.Build();
             AuthEndpoints.Map(app, state);
             FirestoreEndpoints.Map(app, state);
             CalendarEndpoints.Map(app, state);
             StatusSyncEndpoints.Map(app, state);
+            app.MapGrpcService<ListenService>();
             return app;
         }
     }
