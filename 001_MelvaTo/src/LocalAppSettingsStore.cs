@@ -10,6 +10,8 @@ public sealed class AppSettingsData
     public bool ShowCountdownInTray { get; set; } = true;
     public bool StartOnLogin { get; set; } = true;
     public string DeviceType { get; set; } = "personal";
+    /// <summary>This computer's id on the account (users/{uid}/devices/{id}), made at first sign-in.</summary>
+    public string? DeviceId { get; set; }
     /// <summary>Preferred language for local-only app UI strings.</summary>
     public string Language { get; set; } = "en";
 }

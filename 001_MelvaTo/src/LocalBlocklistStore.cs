@@ -66,6 +66,8 @@ public sealed class BlockedProcessRow : INotifyPropertyChanged
         set { if (_isLast == value) return; _isLast = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsLast))); PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SeparatorVisibility))); }
     }
     public Visibility SeparatorVisibility => IsLast ? Visibility.Collapsed : Visibility.Visible;
+    /// <summary>Read when the row is created, after BlockListPage has loaded the cache.</summary>
+    public Microsoft.UI.Xaml.Media.ImageSource? Icon => ProcessIconCache.TryGet(Name);
     public event PropertyChangedEventHandler? PropertyChanged;
     public BlockedProcessRow(string name) => Name = name;
 }

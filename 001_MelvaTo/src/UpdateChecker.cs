@@ -181,3 +181,15 @@ public sealed class UpdateChecker
         Process.Start(psi);
     }
 }
+
+/// <summary>
+/// A newer release that has both assets, named by the GitHub API URLs that DownloadAndVerifyAsync
+/// fetches them from.
+/// </summary>
+public sealed record UpdateInfo(Version Version, string InstallerAssetApiUrl, string SignatureAssetApiUrl);
+
+/// <summary>
+/// Its own type so MainWindow can tell a failed signature check (the update is refused) from a
+/// failed download (which may be retried).
+/// </summary>
+public sealed class UpdateVerificationException(string message) : Exception(message);

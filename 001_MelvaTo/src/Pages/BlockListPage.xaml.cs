@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
-using MelvaTo.Firebase;
 using MelvaTo.Services;
 using System;
 using System.Collections.Generic;

@@ -153,19 +153,17 @@ public sealed partial class HomePage : Page
     }
 
     /// <summary>
-    /// Sync events may be raised off the UI thread, so every view change goes through the
-    /// DispatcherQueue.
+    /// Sync events may be raised off the UI thread, so every view change, and the stats refresh
+    /// that writes TextBlocks before its first await, goes through the DispatcherQueue.
     /// </summary>
     private void OnSessionBecameActive(ActiveSession active)
     {
-        DispatcherQueue.TryEnqueue(() => ShowActive(active));
-        _ = RefreshStatsAsync();
+        DispatcherQueue.TryEnqueue(() => { ShowActive(active); _ = RefreshStatsAsync(); });
     }
 
     private void OnSessionBecameInactive()
     {
-        DispatcherQueue.TryEnqueue(ShowIdle);
-        _ = RefreshStatsAsync();
+        DispatcherQueue.TryEnqueue(() => { ShowIdle(); _ = RefreshStatsAsync(); });
     }
 
     /// <summary>

@@ -378,10 +378,9 @@ public sealed partial class SettingsPage : Page
                 ChangePasswordStatusText.Visibility = string.IsNullOrEmpty(ChangePasswordStatusText.Text) ? Visibility.Collapsed : Visibility.Visible;
                 return;
             }
-            await _owner.Auth.ChangePasswordAsync(session.IdToken, newPassword);
-            // The refresh token from the session just used is stored. That way the stored
-            // credential matches the sign-in that made the change.
-            CredentialStore.SaveRefreshToken(session.RefreshToken);
+            var changed = await _owner.Auth.ChangePasswordAsync(session.IdToken, newPassword);
+            // The change revokes every earlier refresh token, so the one it returns is stored.
+            CredentialStore.SaveRefreshToken(changed.RefreshToken);
             ChangePasswordDialog.Hide();
         }
         catch (Exception ex)
@@ -426,8 +425,8 @@ public sealed partial class SettingsPage : Page
         try
         {
             var session = await _owner.Auth.FinalizeMfaSignInAsync(_changePasswordMfaCredential, _changePasswordMfaEnrollmentId, code);
-            await _owner.Auth.ChangePasswordAsync(session.IdToken, _changePasswordPendingNewPassword);
-            CredentialStore.SaveRefreshToken(session.RefreshToken);
+            var changed = await _owner.Auth.ChangePasswordAsync(session.IdToken, _changePasswordPendingNewPassword);
+            CredentialStore.SaveRefreshToken(changed.RefreshToken);
             // State is cleared only after success. A failed code keeps the pending credential so
             // the user can try another code.
             ResetChangePasswordMfaState();
