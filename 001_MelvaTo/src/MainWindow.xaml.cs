@@ -83,13 +83,6 @@ public sealed partial class MainWindow : Window
             if (e.MouseEvent == MouseEvent.IconLeftMouseUp)
                 DispatcherQueue.TryEnqueue(BringToForeground);
         };
-        // A restarted Explorer starts with an empty notification area; without this the icon,
-        // the only way back into a hidden window, would be gone.
-        _trayIcon.MessageWindow.TaskbarCreated += (_, _) =>
-        {
-            _trayIcon.TryRemove();
-            _trayIcon.Create();
-        };
         _trayIcon.Create();
         LocalizationManager.LanguageChanged += () => _trayIcon.ContextMenu = BuildTrayMenu();
 
@@ -383,19 +376,10 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// The loop's ticks come from timer threads, so the tooltip is written on the UI thread, in
-    /// order; a tick that lands after the session ended finds it inactive and shows the name. A
-    /// failed write (Explorer restarting) waits for the next tick.
+    /// order; a tick that lands after the session ended finds it inactive and shows the name.
     /// </summary>
     private void ShowTrayCountdown(string? countdown) => DispatcherQueue.TryEnqueue(() =>
-    {
-        try
-        {
-            _trayIcon.UpdateToolTip(countdown is not null && ShowCountdownInTray && IsSessionActive ? $"{AppName} · {countdown}" : AppName);
-        }
-        catch (InvalidOperationException)
-        {
-        }
-    });
+        _trayIcon.UpdateToolTip(countdown is not null && ShowCountdownInTray && IsSessionActive ? $"{AppName} · {countdown}" : AppName));
 
     /// <summary>For example 25:00, 4:59 or, past an hour, 1:02:03.</summary>
     private static string FormatCountdown(TimeSpan span) =>
