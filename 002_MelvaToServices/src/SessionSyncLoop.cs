@@ -647,7 +647,7 @@ public sealed class SessionSyncLoop : IDisposable
             DebugLog($"ActivateAsync: {active.SessionId} is stale/expired (abandoned={abandoned}) — treating as no active session");
             // Only the device that started the session ends it on the server; other devices just
             // drop their local copy.
-            if (active.StartedByDeviceId == _deviceId || active.StartedByDeviceId == "calendar:" + _deviceId)
+            if (StartedHere(active))
             {
                 try
                 {
@@ -786,10 +786,14 @@ public sealed class SessionSyncLoop : IDisposable
             active.Settings.Cycles,
             DateTimeOffset.UtcNow).Phase == SessionPhase.Ended;
 
+    // A session started here, directly or for a calendar meeting, is this device's own to end.
+    private bool StartedHere(ActiveSession active) =>
+        active.StartedByDeviceId == _deviceId || active.StartedByDeviceId == "calendar:" + _deviceId;
+
     private async Task HandleLocalScheduleEndedAsync(ActiveSession active)
     {
         if (_activeSessionId != active.SessionId) return;
-        if (active.StartedByDeviceId == _deviceId || active.StartedByDeviceId == "calendar:" + _deviceId)
+        if (StartedHere(active))
         {
             try
             {
