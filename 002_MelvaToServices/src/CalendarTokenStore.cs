@@ -14,8 +14,7 @@ public static class CalendarTokenStore
         public string? MicrosoftRefreshToken { get; set; }
     }
 
-    // Saves and clears read, change and write the whole file; the lock keeps a token renewed by
-    // the calendar poll from undoing a disconnect made on the Settings page at the same time.
+    // The lock makes each save or clear one whole read, change and write of the file.
     private static readonly object Gate = new();
 
     private static string PathOnDisk =>

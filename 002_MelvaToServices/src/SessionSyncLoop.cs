@@ -590,10 +590,10 @@ public sealed class SessionSyncLoop : IDisposable
 
         if (active == null)
         {
-            // Only deactivates when something was tracked or on first reconcile; otherwise
-            // repeated "no session" polls would send StopBlocking and raise SessionBecameInactive
-            // every tick.
-            if (_activeSessionId != null || firstReconcile)
+            // Only deactivates when something was tracked or paused, or on first reconcile;
+            // otherwise repeated "no session" polls would send StopBlocking and raise
+            // SessionBecameInactive every tick.
+            if (_activeSessionId != null || PausedSession != null || firstReconcile)
             {
                 DebugLog("poll: decision=end-local-copy (server has no active session)");
                 await DeactivateAsync();
@@ -605,9 +605,11 @@ public sealed class SessionSyncLoop : IDisposable
             return;
         }
 
-        // A different session id (or none tracked) means adopt; the same id with a failed earlier
-        // toggle push means retry the push on this tick instead.
-        if (_activeSessionId != active.SessionId)
+        // A different session id (or none tracked) means adopt, and so does a pause set on this
+        // device during the enforced session, which ActivateAsync tears down; the same id with a
+        // failed earlier toggle push means retry the push on this tick instead.
+        if (_activeSessionId != active.SessionId
+            || await _devices.GetIsBlockingPausedAsync(_userId, _idToken, _deviceId))
         {
             DebugLog($"poll: decision=adopt {active.SessionId} (was tracking {_activeSessionId ?? "none"})");
             await ActivateAsync(active);

@@ -125,7 +125,7 @@ public static class AuthEndpoints
                 || !state.TotpEnrollments.TryGetValue(sessionInfo, out var enrollment)
                 || enrollment.Uid != account.Uid)
                 return AuthError("INVALID_SESSION_INFO");
-            if (!CodeMatches(enrollment.Secret, Str(info, "verificationCode"))) return AuthError("INVALID_VERIFICATION_CODE");
+            if (!CodeMatches(enrollment.Secret, Str(info, "verificationCode"))) return AuthError("INVALID_CODE");
             state.TotpEnrollments.Remove(sessionInfo);
             account.TotpSecret = enrollment.Secret;
             account.MfaEnrollmentId = NewId(20);
@@ -146,7 +146,7 @@ public static class AuthEndpoints
             var account = state.Accounts[uid];
             if (account.TotpSecret is null || account.MfaEnrollmentId != Str(body, "mfaEnrollmentId"))
                 return AuthError("MFA_ENROLLMENT_NOT_FOUND");
-            if (!CodeMatches(account.TotpSecret, code)) return AuthError("INVALID_VERIFICATION_CODE");
+            if (!CodeMatches(account.TotpSecret, code)) return AuthError("INVALID_CODE");
             state.MfaPendingCredentials.Remove(pending);
         }
         return Json(IdAndRefreshTokens(state, uid!));

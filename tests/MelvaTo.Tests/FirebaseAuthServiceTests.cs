@@ -61,7 +61,7 @@ public class FirebaseAuthServiceTests
         var wrong = ((int.Parse(Code(start.SharedSecretKey)) + 500_000) % 1_000_000).ToString("D6");
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _auth.FinalizeTotpEnrollmentAsync(session.IdToken, start.SessionInfo, wrong, session.UserId));
-        Assert.Equal("INVALID_VERIFICATION_CODE", refused.Message);
+        Assert.Equal("INVALID_CODE", refused.Message);
         await _auth.FinalizeTotpEnrollmentAsync(session.IdToken, start.SessionInfo, Code(start.SharedSecretKey), session.UserId);
 
         var challenge = await Assert.ThrowsAsync<MfaRequiredException>(() => _auth.SignInWithEmailPasswordAsync(email, Password));

@@ -202,6 +202,30 @@ public class SessionSyncLoopTests : IDisposable
     }
 
     [Fact]
+    public async Task PauseDuringAnEnforcedSessionStopsBlockingAndTheSessionsEndClearsIt()
+    {
+        var user = await SignUpAsync();
+        var devicePath = $"users/{user.UserId}/devices/{_deviceId}";
+        var started = DateTimeOffset.UtcNow.AddMinutes(-1);
+        WriteSession(user, "s1", "active", "toggle", started, 0, "phone");
+        using var loop = NewLoop(user);
+        var paused = false;
+        var inactiveAfterPause = false;
+        loop.SessionPausedOnThisDevice += _ => paused = true;
+        loop.SessionBecameInactive += () => inactiveAfterPause = paused;
+        loop.Start(TimeSpan.FromMinutes(10));
+        Assert.True(await WaitUntilAsync(() => TestEnvironment.Blocking.IsBlockingActive));
+
+        TestEnvironment.Cloud.WriteDocument(devicePath, new JsonObject { ["blockingPaused"] = new JsonObject { ["booleanValue"] = true } });
+        Assert.True(await NudgeUntilAsync(() => WriteSession(user, "s1", "active", "toggle", started, 0, "phone"), () => paused));
+        Assert.False(TestEnvironment.Blocking.IsBlockingActive);
+        Assert.Equal("s1", loop.PausedSession?.SessionId);
+
+        Assert.True(await NudgeUntilAsync(() => WriteSession(user, "s1", "ended", "toggle", started, 0, "phone"), () => inactiveAfterPause));
+        Assert.Null(loop.PausedSession);
+    }
+
+    [Fact]
     public async Task EmergencyUnblockEndsTheSessionAndStopsBlocking()
     {
         var user = await SignUpAsync();
