@@ -127,11 +127,11 @@ public sealed class SessionOrchestrator : IDisposable
         try
         {
             var statusResponse = await _serviceClient.SendAsync(new ServiceCommand("GetStatus"));
-            if (_stopped)
+            if (_stopped || _lastAppliedPhase != SessionPhase.Focus)
             {
-                // Session ended while GetStatus was in flight; a stale response must not
-                // re-enable blocking for a break phase that already happened.
-                DebugLog("SelfHealFocusBlockingAsync: session ended while GetStatus was in flight -- not re-enabling blocking");
+                // Session ended or moved on from focus while GetStatus was in flight; a stale
+                // response must not re-enable blocking for a break phase that already began.
+                DebugLog("SelfHealFocusBlockingAsync: session ended or left focus while GetStatus was in flight -- not re-enabling blocking");
                 return;
             }
             // A null status counts as not blocking and triggers a re-apply.
@@ -142,10 +142,10 @@ public sealed class SessionOrchestrator : IDisposable
             await _serviceClient.SendAsync(new ServiceCommand("SetBlockedProcesses") { Names = _blockedProcessNames });
             _blocklistsConfigured = true;  // only after both sends succeed -- a failed config send must leave this false so the next focus phase retries the lists, not just StartBlocking
             // Checked again because the two list sends above awaited and the session may have
-            // ended meanwhile.
-            if (_stopped)
+            // ended or left focus meanwhile.
+            if (_stopped || _lastAppliedPhase != SessionPhase.Focus)
             {
-                DebugLog("SelfHealFocusBlockingAsync: session ended before StartBlocking -- refusing to send it");
+                DebugLog("SelfHealFocusBlockingAsync: session ended or left focus before StartBlocking -- refusing to send it");
                 return;
             }
             var response = await _serviceClient.SendAsync(new ServiceCommand("StartBlocking"));
@@ -174,13 +174,13 @@ public sealed class SessionOrchestrator : IDisposable
                     await _serviceClient.SendAsync(new ServiceCommand("SetBlockedProcesses") { Names = _blockedProcessNames });
                     _blocklistsConfigured = true;  // only after both sends succeed -- a failed config send must leave this false so the next focus phase retries the lists, not just StartBlocking
                 }
-                // Checked after the list sends, so an ended session can still leave lists
-                // configured but never arms blocking.
-                if (_stopped)
+                // Checked after the list sends, so an ended session, or one a later tick has
+                // moved to its break, can still leave lists configured but never arms blocking.
+                if (_stopped || _lastAppliedPhase != SessionPhase.Focus)
                 {
-                    // Session ended while this phase-apply was in flight;
-                    // a stale async tick must not arm blocking after the session is over.
-                    DebugLog("ApplyPhaseAsync: session ended before StartBlocking -- refusing to send it");
+                    // Session ended or left focus while this phase-apply was in flight;
+                    // a stale async tick must not arm blocking after the focus period is over.
+                    DebugLog("ApplyPhaseAsync: session ended or left focus before StartBlocking -- refusing to send it");
                     break;
                 }
                 var response = await _serviceClient.SendAsync(new ServiceCommand("StartBlocking"));
