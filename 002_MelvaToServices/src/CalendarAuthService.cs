@@ -58,7 +58,7 @@ public sealed class CalendarAuthService
                     + "&grant_type=authorization_code&code=" + Uri.EscapeDataString(code)
                     + "&redirect_uri=" + Uri.EscapeDataString(GoogleRedirectUri)
                     + "&code_verifier=" + Uri.EscapeDataString(codeVerifier);
-        JsonDocument? doc = await PostFormAsync(GoogleTokenEndpoint, body);
+        using JsonDocument? doc = await PostFormAsync(GoogleTokenEndpoint, body);
         // Success requires a refresh_token in the response; a response without one returns false
         // and nothing is stored.
         string? refreshToken = doc?.RootElement.TryGetProperty("refresh_token", out var rt) == true ? rt.GetString() : null;
@@ -75,7 +75,7 @@ public sealed class CalendarAuthService
                     + "&grant_type=authorization_code&code=" + Uri.EscapeDataString(code)
                     + "&redirect_uri=" + Uri.EscapeDataString(MicrosoftRedirectUri)
                     + "&code_verifier=" + Uri.EscapeDataString(codeVerifier);
-        JsonDocument? doc = await PostFormAsync(MicrosoftTokenEndpoint, body);
+        using JsonDocument? doc = await PostFormAsync(MicrosoftTokenEndpoint, body);
         string? refreshToken = doc?.RootElement.TryGetProperty("refresh_token", out var rt) == true ? rt.GetString() : null;
         if (string.IsNullOrEmpty(refreshToken)) return false;
         CalendarTokenStore.SaveMicrosoftRefreshToken(refreshToken);
@@ -91,7 +91,7 @@ public sealed class CalendarAuthService
         string body = "client_id=" + Uri.EscapeDataString(GoogleClientId)
                     + "&client_secret=" + Uri.EscapeDataString(GoogleClientSecret)
                     + "&grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken);
-        JsonDocument? doc = await PostFormAsync(GoogleTokenEndpoint, body);
+        using JsonDocument? doc = await PostFormAsync(GoogleTokenEndpoint, body);
         return doc?.RootElement.TryGetProperty("access_token", out var at) == true ? at.GetString() : null;
     }
 
@@ -102,7 +102,7 @@ public sealed class CalendarAuthService
         string body = "client_id=" + Uri.EscapeDataString(MicrosoftClientId)
                     + "&grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken)
                     + "&scope=" + Uri.EscapeDataString(MicrosoftScope);
-        JsonDocument? doc = await PostFormAsync(MicrosoftTokenEndpoint, body);
+        using JsonDocument? doc = await PostFormAsync(MicrosoftTokenEndpoint, body);
         if (doc is null) return null;
         // The refresh response may carry a rotated refresh token; saving it keeps the next refresh
         // from using the older one. An empty value leaves the stored token as it was.

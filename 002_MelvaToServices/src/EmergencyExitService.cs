@@ -92,7 +92,7 @@ public sealed class EmergencyExitService
             // Loop to re-read the latest truth and try again.
         }
 
-        // Reached only after five attempts in a row that all ended in HTTP 409; no exit was used
+        // Reached only after five attempts in a row whose precondition failed; no exit was used
         // by this call.
         throw new InvalidOperationException(
             "Could not complete the emergency exit update after several attempts " +
@@ -167,8 +167,8 @@ public sealed class EmergencyExitService
     /// }
     /// </code>
     ///
-    /// Returns true on success, false on HTTP 409 so the caller can re-read
-    /// and retry; throws on any other non-2xx.
+    /// Returns true on success, false when the precondition did not hold (HTTP 409, or 400
+    /// FAILED_PRECONDITION) so the caller can re-read and retry; throws on any other non-2xx.
     /// </summary>
     private static async Task<bool> TryCommitAsync(
         string baseUrl, string docName, string idToken,
@@ -219,13 +219,15 @@ public sealed class EmergencyExitService
         if (response.IsSuccessStatusCode)
             return true;
 
-        // HTTP 409: the precondition did not hold. Anything else is a genuine error.
-        if (response.StatusCode == System.Net.HttpStatusCode.Conflict)
+        // The precondition did not hold: HTTP 409 when the document now exists, 400
+        // FAILED_PRECONDITION when it changed since its updateTime. Anything else is a genuine error.
+        var err = await response.Content.ReadAsStringAsync();
+        if (response.StatusCode == System.Net.HttpStatusCode.Conflict
+            || (response.StatusCode == System.Net.HttpStatusCode.BadRequest && err.Contains("\"FAILED_PRECONDITION\"")))
             return false;
 
-        // Any failure other than 409 is thrown with its status and body, which ends the retry loop
-        // in the caller.
-        var err = await response.Content.ReadAsStringAsync();
+        // Any other failure is thrown with its status and body, which ends the retry loop in the
+        // caller.
         throw new InvalidOperationException($"Firestore commit failed ({(int)response.StatusCode}): {err}");
     }
 }

@@ -104,7 +104,8 @@ public static class FirestoreEndpoints
 
     /// <summary>
     /// Applies update writes atomically: every precondition is checked and every write stored in
-    /// one step, or none is, and a failed precondition answers 409.
+    /// one step, or none is. A failed precondition answers as Firestore does: 409 ALREADY_EXISTS or
+    /// 404 NOT_FOUND for `exists`, 400 FAILED_PRECONDITION for a changed `updateTime`.
     /// </summary>
     private static IResult Commit(CloudState state, string uid, string root, JsonObject body)
     {
@@ -121,18 +122,24 @@ public static class FirestoreEndpoints
             writes.Add((path, update["fields"] as JsonObject ?? new JsonObject(), mask, write["currentDocument"] as JsonObject));
         }
 
+        var refusal = (Code: 400, Status: "FAILED_PRECONDITION");
         var written = state.WriteDocuments(() =>
         {
             var planned = new List<(string, JsonObject)>();
             foreach (var (path, fields, mask, precondition) in writes)
             {
                 var current = state.Documents.GetValueOrDefault(path);
-                if (!Holds(precondition, current)) return null;
+                if (!Holds(precondition, current))
+                {
+                    if (precondition?["exists"] is not null)
+                        refusal = current is null ? (404, "NOT_FOUND") : (409, "ALREADY_EXISTS");
+                    return null;
+                }
                 planned.Add((path, Apply(current, fields, mask)));
             }
             return planned;
         });
-        if (written is null) return Error(409, "FAILED_PRECONDITION", "A currentDocument precondition does not hold.");
+        if (written is null) return Error(refusal.Code, refusal.Status, "A currentDocument precondition does not hold.");
         var commitTime = written.Count > 0 ? written[0].UpdateTime : DateTime.UtcNow.ToString(TimeFormat);
         return AuthEndpoints.Json(new JsonObject
         {
