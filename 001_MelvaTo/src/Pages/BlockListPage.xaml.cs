@@ -366,8 +366,15 @@ public sealed partial class BlockListPage : Page
                     continue;
 
                 // The icon goes into the cache before the name is added, so the row built by
-                // RefreshProcessRows finds it when it is created.
-                await ProcessIconCache.SetAsync(app.ProcessName, app.Icon, app.IconPngBytes);
+                // RefreshProcessRows finds it when it is created. An icon that can't be stored
+                // still lets the app be added, so no ticked app is left in memory unsaved.
+                try
+                {
+                    await ProcessIconCache.SetAsync(app.ProcessName, app.Icon, app.IconPngBytes);
+                }
+                catch
+                {
+                }
                 _owner.BlockedProcessNames.Add(app.ProcessName);
                 addedAny = true;
             }
@@ -381,7 +388,7 @@ public sealed partial class BlockListPage : Page
         }
         catch
         {
-            // Loading the apps or caching an icon failed — leave the blocklist as is.
+            // Loading the apps failed — leave the blocklist as is.
         }
     }
 
