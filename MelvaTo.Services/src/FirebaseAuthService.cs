@@ -296,8 +296,8 @@ public sealed class FirebaseAuthService
         // Missing fields inside totpSessionInfo become empty strings rather than failing here.
         return new TotpEnrollmentStart
         {
-            SharedSecretKey = session.TryGetProperty("sharedSecretKey", out var s) ? s.GetString() ?? "" : "",
-            SessionInfo = session.TryGetProperty("sessionInfo", out var t) ? t.GetString() ?? "" : ""
+            SharedSecretKey = session.TryGetProperty("sharedSecretKey", out var secretKeyProp) ? secretKeyProp.GetString() ?? "" : "",
+            SessionInfo = session.TryGetProperty("sessionInfo", out var sessionInfoProp) ? sessionInfoProp.GetString() ?? "" : ""
         };
     }
 
@@ -335,8 +335,8 @@ public sealed class FirebaseAuthService
         }
 
         using var doc = JsonDocument.Parse(json);
-        var newIdToken = doc.RootElement.TryGetProperty("idToken", out var a) ? a.GetString() ?? "" : "";
-        var newRefreshToken = doc.RootElement.TryGetProperty("refreshToken", out var b) ? b.GetString() ?? "" : "";
+        var newIdToken = doc.RootElement.TryGetProperty("idToken", out var idTokenProp) ? idTokenProp.GetString() ?? "" : "";
+        var newRefreshToken = doc.RootElement.TryGetProperty("refreshToken", out var refreshTokenProp) ? refreshTokenProp.GetString() ?? "" : "";
 
         // Enrollment changes the account's MFA state, so the caller needs the new token; a
         // response without one is rejected.

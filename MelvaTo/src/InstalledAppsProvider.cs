@@ -59,8 +59,8 @@ public static class InstalledAppsProvider
                 if (string.IsNullOrEmpty(processName) || processName.Contains("uninstall", System.StringComparison.OrdinalIgnoreCase) || processName.Contains("setup", System.StringComparison.OrdinalIgnoreCase) || !seen.Add(processName)) continue;
                 // The label comes from the shortcut's file name, not the executable's.
                 var displayName = Path.GetFileNameWithoutExtension(shortcutPath);
-                var (icon, rgbaBytes) = await RunningAppsProvider.TryExtractIconAsync(target);
-                results.Add(new RunningAppInfo(processName, displayName, icon, rgbaBytes));
+                var (icon, pngBytes) = await RunningAppsProvider.TryExtractIconAsync(target);
+                results.Add(new RunningAppInfo(processName, displayName, icon, pngBytes));
             }
         }
         return results.OrderBy(a => a.DisplayName, System.StringComparer.OrdinalIgnoreCase).ToList();
