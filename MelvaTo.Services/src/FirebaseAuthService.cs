@@ -284,9 +284,8 @@ public sealed class FirebaseAuthService
 
         using var doc = JsonDocument.Parse(json);
         // The session info comes back as the `totpSessionInfo` object.
-        JsonElement session;
         // The secret and session info are nested inside totpSessionInfo, not at the top level.
-        if (!doc.RootElement.TryGetProperty("totpSessionInfo", out session))
+        if (!doc.RootElement.TryGetProperty("totpSessionInfo", out var session))
         {
             AuthDiagnostics.LogSignInAnomaly(
                 "mfaEnrollment:start response missing totpSessionInfo",
@@ -354,7 +353,7 @@ public sealed class FirebaseAuthService
         return new AuthSession
         {
             IdToken = newIdToken,
-            RefreshToken = string.IsNullOrEmpty(newRefreshToken) ? "" : newRefreshToken,
+            RefreshToken = newRefreshToken,
             UserId = userId
         };
     }

@@ -339,8 +339,7 @@ public sealed partial class BlockListPage : Page
             // Start showing the list with an empty search box each time the picker opens.
             AppSearchBox.Text = "";
 
-            var installedApps = await InstalledAppsProvider.GetInstalledAppsAsync();
-            _allInstalledApps = installedApps;
+            _allInstalledApps = await InstalledAppsProvider.GetInstalledAppsAsync();
             RunningAppsList.ItemsSource = _allInstalledApps;
             // Reset before every showing. Only ChooseAppsAddButton_Click sets it, so a confirm
             // from an earlier opening can't commit this one.

@@ -901,7 +901,7 @@ public sealed partial class SettingsPage : Page
             var client = new ServiceClient();
             // Any reply within 3 seconds counts as ready. A timeout or any exception shows not
             // ready.
-            await client.SendAsync(new ServiceCommand("GetStatus", (List<string>?)null, (List<string>?)null), TimeSpan.FromSeconds(3));
+            await client.SendAsync(new ServiceCommand("GetStatus", null, null), TimeSpan.FromSeconds(3));
             BlockingStatusInlineText.Text = LocalizedStrings.Get("Settings_BlockingReady");
         }
         catch
