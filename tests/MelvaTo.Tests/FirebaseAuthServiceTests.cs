@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MelvaTo.Tests;
 
-/// <summary>The account jobs through FirebaseAuthService, against the cloud stand-in.</summary>
+/// <summary>Sign-in, two-factor, tokens, password and reset mail through FirebaseAuthService, against the cloud stand-in.</summary>
 public class FirebaseAuthServiceTests
 {
     private const string Password = "first-pass";
